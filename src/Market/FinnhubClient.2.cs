@@ -1,0 +1,17 @@
+using System;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace TradingOverlay.Market;
+
+/// <summary>
+/// Every field is nullable so that a quote missing any value can still be represented.
+/// </summary>
+public sealed record FinnhubQuote(double? Current, double? High, double? Low, double? PreviousClose, DateTimeOffset? Time);
+
+public sealed class ApiKeyRejectedException : Exception
+{
+    public ApiKeyRejectedException() : base("Finnhub rejected the API key.") { }
+}

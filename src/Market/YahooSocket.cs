@@ -1,0 +1,4 @@
+using System.Net.WebSockets;
+using System.Text.Json;
+
+namespace TradingOverlay.Market;
