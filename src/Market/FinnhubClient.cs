@@ -34,8 +34,8 @@ internal sealed class FinnhubClient : IAsyncDisposable
         _http = CreateHttpClient(apiKey);
         _socket = new ReconnectingWebSocket(
             name: "Finnhub",
-            url: () => new Uri("wss://ws.finnhub.io?token=" + Uri.EscapeDataString(_apiKey)),
-            onConnectedAsync: OnConnectedAsync,
+            endpoint: () => new Uri("wss://ws.finnhub.io?token=" + Uri.EscapeDataString(_apiKey)),
+            onConnected: OnConnectedAsync,
             onMessage: OnMessage)
         {
             MaxBackoff = TimeSpan.FromMinutes(5),
