@@ -1,0 +1,74 @@
+using System.Text.Json;
+
+namespace TradingOverlay.Market;
+
+/// <summary>
+/// A stream that subscribes to a set of symbols over a <see cref="ReconnectingWebSocket"/>, kept the
+/// way FinnhubClient keeps its own: the wanted set, the set the server has acknowledged, the
+/// difference sent only while connected, and the whole wanted set sent again on every connect. An
+/// empty set switches the socket off.
+/// </summary>
+internal abstract class SubscribedStreamClient : IAsyncDisposable
+{
+    private readonly ReconnectingWebSocket _socket;
+    private readonly object _gate = new();
+    private HashSet<string> _wanted = new(StringComparer.OrdinalIgnoreCase);
+    private HashSet<string> _subscribed = new(StringComparer.OrdinalIgnoreCase);
+
+    protected SubscribedStreamClient(string name, string endpoint)
+    {
+        _socket = new ReconnectingWebSocket(name, () => new Uri(endpoint), OnConnectedAsync, OnMessage);
+        _socket.StateChanged += (state, error) => StateChanged?.Invoke(state, error);
+    }
+
+    public event Action<SocketState, string?>? StateChanged;
+
+    public SocketState State => _socket.State;
+    public DateTimeOffset? LastMessageAt => _socket.LastMessageAt;
+
+    public void Start() => _socket.Start();
+
+    public void Reconnect(string reason) => _socket.Reconnect(reason);
+
+    /// <summary>The subscribe or unsubscribe command for these items, serialised, not concatenated.</summary>
+    protected abstract string Command(string verb, string[] items);
+
+    internal abstract void OnMessage(string text);
+
+    protected static string Serialize(object command) => JsonSerializer.Serialize(command);
+
+    protected void SetWanted(IEnumerable<string> items)
+    {
+        string[] add, remove;
+        lock (_gate)
+        {
+            _wanted = new HashSet<string>(items, StringComparer.OrdinalIgnoreCase);
+            // Against the acknowledged set, so an item whose send failed is tried again next time.
+            add = _wanted.Except(_subscribed, StringComparer.OrdinalIgnoreCase).ToArray();
+            remove = _subscribed.Except(_wanted, StringComparer.OrdinalIgnoreCase).ToArray();
+            _socket.Enabled = _wanted.Count > 0;
+        }
+        if (_socket.State == SocketState.Connected) _ = SendAsync(add, remove, CancellationToken.None);
+    }
+
+    private async Task OnConnectedAsync(CancellationToken cancellationToken)
+    {
+        string[] wanted;
+        lock (_gate)
+        {
+            wanted = _wanted.ToArray();
+            _subscribed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        }
+        await SendAsync(wanted, [], cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task SendAsync(string[] add, string[] remove, CancellationToken cancellationToken)
+    {
+        if (add.Length > 0 && await _socket.SendAsync(Command("subscribe", add), cancellationToken).ConfigureAwait(false))
+            lock (_gate) _subscribed.UnionWith(add);
+        if (remove.Length > 0 && await _socket.SendAsync(Command("unsubscribe", remove), cancellationToken).ConfigureAwait(false))
+            lock (_gate) _subscribed.ExceptWith(remove);
+    }
+
+    public ValueTask DisposeAsync() => _socket.DisposeAsync();
+}
