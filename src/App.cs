@@ -52,7 +52,7 @@ public static class App
         menu.Items.Add("Exit", null, (_, _) => app.Shutdown());
         menu.Opening += (_, _) =>
         {
-            lockItem.Text = (overlay.EditMode ? "Lock" : "Unlock") + (overlay.HotKeyRegistered ? "\tCtrl+Alt+T" : "");
+            lockItem.Text = (overlay.EditMode ? "Lock" : "Unlock") + (overlay.HotKeyRegistered ? " (Ctrl+Alt+T)" : "");
             showItem.Text = overlay.IsVisible ? "Hide overlay" : "Show overlay";
         };
 

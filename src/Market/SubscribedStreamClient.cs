@@ -40,14 +40,16 @@ internal abstract class SubscribedStreamClient : IAsyncDisposable
     protected void SetWanted(IEnumerable<string> items)
     {
         string[] add, remove;
+        bool enabled;
         lock (_gate)
         {
             _wanted = new HashSet<string>(items, StringComparer.OrdinalIgnoreCase);
             // Against the acknowledged set, so an item whose send failed is tried again next time.
             add = _wanted.Except(_subscribed, StringComparer.OrdinalIgnoreCase).ToArray();
             remove = _subscribed.Except(_wanted, StringComparer.OrdinalIgnoreCase).ToArray();
-            _socket.Enabled = _wanted.Count > 0;
+            enabled = _wanted.Count > 0;
         }
+        _socket.Enabled = enabled;
         if (_socket.State == SocketState.Connected) _ = SendAsync(add, remove, CancellationToken.None);
     }
 
