@@ -70,7 +70,6 @@ public static class App
 
         overlay.Show();
         app.Run();
-        tray.Visible = false;
         return 0;
     }
 }

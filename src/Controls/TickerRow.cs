@@ -52,6 +52,7 @@ public sealed class TickerRow : FrameworkElement
         double right = (SparkColumn ? spark + Theme.SparkWidth * s : leftEnd) + Theme.RightGap * s;
         double end = right + Theme.RightColumn * s;
         Color direction = Theme.ForDirection(view.Direction);
+        Brush directionBrush = Theme.Frozen(direction);
         Brush numeral = view.Dimmed ? Theme.NumeralMuted : Theme.Numeral;
 
         FormattedText Text(string text, Typeface face, double size, Brush brush) => Theme.Text(text, face, size * s, brush, dpi);
@@ -59,7 +60,7 @@ public sealed class TickerRow : FrameworkElement
         // Texts sit in the middle of their line.
         double Middle(FormattedText text, double top, double height) => top + (height - text.Height) / 2;
 
-        dc.DrawRectangle(Theme.Frozen(direction), null, new Rect(0, 0, Theme.RailWidth * s, RenderSize.Height));
+        dc.DrawRectangle(directionBrush, null, new Rect(0, 0, Theme.RailWidth * s, RenderSize.Height));
 
         // Left column: the symbol, then the tag and as much of the caption as fits.
         string symbol = Theme.FitTracked(view.Symbol, Theme.SymbolFace, Theme.SymbolSize * s, Theme.SymbolTracking * s, leftEnd - left, dpi);
@@ -93,7 +94,7 @@ public sealed class TickerRow : FrameworkElement
             if (line.BaselineY is double baseline)
                 dc.DrawLine(new Pen(Theme.LegendFaint, s) { DashStyle = DashStyles.Dot },
                     new Point(spark, baseline * height), new Point(spark + width, baseline * height));
-            var pen = new Pen(Theme.Frozen(direction), s) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
+            var pen = new Pen(directionBrush, s) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
             var faint = new Pen(Theme.Frozen(Theme.WithAlpha(direction, 128)), s) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
             for (int i = 1; i < line.Points.Count; i++)
                 dc.DrawLine(line.Points[i - 1].Extended || line.Points[i].Extended ? faint : pen,
@@ -112,7 +113,7 @@ public sealed class TickerRow : FrameworkElement
         dc.DrawText(price, new Point(priceEnd - price.Width, priceTop));
         if (string.Join(" ", new[] { view.ChangeText, view.PercentText }.OfType<string>()) is { Length: > 0 } changeText)
         {
-            var change = Text(changeText, Theme.ChangeFace, Theme.ChangeSize, Theme.Frozen(direction));
+            var change = Text(changeText, Theme.ChangeFace, Theme.ChangeSize, directionBrush);
             dc.DrawText(change, new Point(end - change.Width, Middle(change, lineOne, lineTwo)));
         }
 

@@ -17,7 +17,7 @@ internal sealed class CoinbaseStreamClient() : SubscribedStreamClient("Coinbase"
 
     // {"type":"subscribe","product_ids":["BTC-USD"],"channels":["ticker"]}
     protected override string Command(string verb, string[] items) =>
-        Serialize(new { type = verb, product_ids = items, channels = new[] { "ticker" } });
+        JsonSerializer.Serialize(new { type = verb, product_ids = items, channels = new[] { "ticker" } });
 
     internal override void OnMessage(string text)
     {

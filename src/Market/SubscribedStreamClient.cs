@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace TradingOverlay.Market;
 
 /// <summary>
@@ -34,8 +32,6 @@ internal abstract class SubscribedStreamClient : IAsyncDisposable
     protected abstract string Command(string verb, string[] items);
 
     internal abstract void OnMessage(string text);
-
-    protected static string Serialize(object command) => JsonSerializer.Serialize(command);
 
     protected void SetWanted(IEnumerable<string> items)
     {

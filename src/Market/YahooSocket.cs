@@ -15,7 +15,7 @@ internal sealed class YahooStreamClient() : SubscribedStreamClient("Yahoo", "wss
 
     // {"subscribe":["AAPL","BTC-USD"]}
     protected override string Command(string verb, string[] items) =>
-        Serialize(new Dictionary<string, string[]> { [verb] = items });
+        JsonSerializer.Serialize(new Dictionary<string, string[]> { [verb] = items });
 
     internal override void OnMessage(string text)
     {
