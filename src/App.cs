@@ -36,6 +36,7 @@ public static class App
                 settings.Closed += (_, _) => settings = null;
                 settings.Show();
             }
+            if (settings.WindowState == WindowState.Minimized) settings.WindowState = WindowState.Normal;
             settings.Activate();
         }
 

@@ -44,6 +44,8 @@ public sealed class TickerRow : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
+        // Transparent, so the whole row box takes the mouse and its tooltip, not only the drawn marks.
+        dc.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
         if (View is not { } view) return;
         double s = Scale, dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         double lineOne = Theme.LineOneHeight * s, lineTwo = Theme.LineTwoHeight * s, lineThree = Theme.LineThreeHeight * s;

@@ -9,7 +9,7 @@ public static class AppLog
 {
     private static readonly object Gate = new();
 
-    /// <summary>Logs every step of the lock chord and hotkey; set by --trace-input.</summary>
+    /// <summary>Logs when the lock chord's target is armed or cleared; set by --trace-input.</summary>
     public static bool TraceInput { get; set; }
 
     /// <summary>Never throws: a log that cannot be written is not worth stopping the overlay for.</summary>

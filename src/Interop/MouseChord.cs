@@ -43,6 +43,7 @@ internal sealed class MouseChord : IDisposable
 
     private void Install()
     {
+        _left = _right = _firedThisChord = false;
         _hook = SetWindowsHookEx(WH_MOUSE_LL, _proc, GetModuleHandle(null), 0);
         LastEventTicks = Environment.TickCount64;
     }
@@ -58,16 +59,17 @@ internal sealed class MouseChord : IDisposable
         if (code >= 0)
         {
             LastEventTicks = Environment.TickCount64;
+            bool down = false;
             switch ((int)message)
             {
-                case WM_LBUTTONDOWN: _left = true; break;
+                case WM_LBUTTONDOWN: _left = down = true; break;
                 case WM_LBUTTONUP: _left = false; break;
-                case WM_RBUTTONDOWN: _right = true; break;
+                case WM_RBUTTONDOWN: _right = down = true; break;
                 case WM_RBUTTONUP: _right = false; break;
             }
             // Fires once when the second button goes down, and re-arms once both are up.
             if (!_left && !_right) _firedThisChord = false;
-            else if (_left && _right && !_firedThisChord && Target != 0 && Over(Target, data))
+            else if (down && _left && _right && !_firedThisChord && Target != 0 && Over(Target, data))
             {
                 _firedThisChord = true;
                 _firedAt = Environment.TickCount64;

@@ -2,9 +2,9 @@ namespace TradingOverlay.Market;
 
 /// <summary>
 /// A stream that subscribes to a set of symbols over a <see cref="ReconnectingWebSocket"/>, kept the
-/// way FinnhubClient keeps its own: the wanted set, the set the server has acknowledged, the
-/// difference sent only while connected, and the whole wanted set sent again on every connect. An
-/// empty set switches the socket off.
+/// way FinnhubClient keeps its own: the wanted set, the set whose sends went through, the
+/// difference sent only while connected, and the whole wanted set sent again on every connect, one
+/// command per item so an item the server refuses fails alone. An empty set switches the socket off.
 /// </summary>
 internal abstract class SubscribedStreamClient : IAsyncDisposable
 {
@@ -40,7 +40,7 @@ internal abstract class SubscribedStreamClient : IAsyncDisposable
         lock (_gate)
         {
             _wanted = new HashSet<string>(items, StringComparer.OrdinalIgnoreCase);
-            // Against the acknowledged set, so an item whose send failed is tried again next time.
+            // Against the sends that went through, so an item whose send failed is tried again next time.
             add = _wanted.Except(_subscribed, StringComparer.OrdinalIgnoreCase).ToArray();
             remove = _subscribed.Except(_wanted, StringComparer.OrdinalIgnoreCase).ToArray();
             enabled = _wanted.Count > 0;
@@ -62,10 +62,12 @@ internal abstract class SubscribedStreamClient : IAsyncDisposable
 
     private async Task SendAsync(string[] add, string[] remove, CancellationToken cancellationToken)
     {
-        if (add.Length > 0 && await _socket.SendAsync(Command("subscribe", add), cancellationToken).ConfigureAwait(false))
-            lock (_gate) _subscribed.UnionWith(add);
-        if (remove.Length > 0 && await _socket.SendAsync(Command("unsubscribe", remove), cancellationToken).ConfigureAwait(false))
-            lock (_gate) _subscribed.ExceptWith(remove);
+        foreach (var item in add)
+            if (await _socket.SendAsync(Command("subscribe", [item]), cancellationToken).ConfigureAwait(false))
+                lock (_gate) _subscribed.Add(item);
+        foreach (var item in remove)
+            if (await _socket.SendAsync(Command("unsubscribe", [item]), cancellationToken).ConfigureAwait(false))
+                lock (_gate) _subscribed.Remove(item);
     }
 
     public ValueTask DisposeAsync() => _socket.DisposeAsync();
