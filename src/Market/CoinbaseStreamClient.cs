@@ -16,8 +16,8 @@ internal sealed class CoinbaseStreamClient() : SubscribedStreamClient("Coinbase"
     public void SetProducts(IEnumerable<string> productIds) => SetWanted(productIds);
 
     // {"type":"subscribe","product_ids":["BTC-USD"],"channels":["ticker"]}
-    protected override string Command(string verb, string[] items) =>
-        JsonSerializer.Serialize(new { type = verb, product_ids = items, channels = new[] { "ticker" } });
+    protected override string Command(string verb, string item) =>
+        JsonSerializer.Serialize(new { type = verb, product_ids = new[] { item }, channels = new[] { "ticker" } });
 
     internal override void OnMessage(string text)
     {

@@ -28,8 +28,8 @@ internal abstract class SubscribedStreamClient : IAsyncDisposable
 
     public void Reconnect(string reason) => _socket.Reconnect(reason);
 
-    /// <summary>The subscribe or unsubscribe command for these items, serialised, not concatenated.</summary>
-    protected abstract string Command(string verb, string[] items);
+    /// <summary>The subscribe or unsubscribe command for one item, serialised, not concatenated.</summary>
+    protected abstract string Command(string verb, string item);
 
     internal abstract void OnMessage(string text);
 
@@ -63,10 +63,10 @@ internal abstract class SubscribedStreamClient : IAsyncDisposable
     private async Task SendAsync(string[] add, string[] remove, CancellationToken cancellationToken)
     {
         foreach (var item in add)
-            if (await _socket.SendAsync(Command("subscribe", [item]), cancellationToken).ConfigureAwait(false))
+            if (await _socket.SendAsync(Command("subscribe", item), cancellationToken).ConfigureAwait(false))
                 lock (_gate) _subscribed.Add(item);
         foreach (var item in remove)
-            if (await _socket.SendAsync(Command("unsubscribe", [item]), cancellationToken).ConfigureAwait(false))
+            if (await _socket.SendAsync(Command("unsubscribe", item), cancellationToken).ConfigureAwait(false))
                 lock (_gate) _subscribed.Remove(item);
     }
 

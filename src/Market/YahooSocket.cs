@@ -13,9 +13,9 @@ internal sealed class YahooStreamClient() : SubscribedStreamClient("Yahoo", "wss
 
     public void SetSymbols(IEnumerable<string> symbols) => SetWanted(symbols);
 
-    // {"subscribe":["AAPL","BTC-USD"]}
-    protected override string Command(string verb, string[] items) =>
-        JsonSerializer.Serialize(new Dictionary<string, string[]> { [verb] = items });
+    // {"subscribe":["AAPL"]}
+    protected override string Command(string verb, string item) =>
+        JsonSerializer.Serialize(new Dictionary<string, string[]> { [verb] = [item] });
 
     internal override void OnMessage(string text)
     {
