@@ -12,10 +12,7 @@ public class ReconnectingWebSocketTests
     [Fact]
     public async Task ConnectsSendsReceivesAndReconnectsAfterTheServerCloses()
     {
-        int port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        using var listener = Listen(out int port);
 
         var received = Channel.CreateUnbounded<string>();
         int connects = 0;
@@ -42,13 +39,42 @@ public class ReconnectingWebSocketTests
         Assert.Equal("hello 2", await Receive(second, timeout.Token));
     }
 
-    private static int FreePort()
+    [Fact]
+    public async Task DisablingDuringAConnectAttemptLeavesItIdle()
+    {
+        using var listener = Listen(out int port);
+
+        var states = Channel.CreateUnbounded<SocketState>();
+        await using var socket = new ReconnectingWebSocket("Test",
+            endpoint: () => new Uri($"ws://127.0.0.1:{port}/"),
+            onConnected: _ => Task.CompletedTask,
+            onMessage: _ => { });
+        socket.StateChanged += (state, _) => states.Writer.TryWrite(state);
+        socket.Enabled = true;
+        socket.Start();
+
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        // The upgrade request has arrived, so the client is still inside its connect.
+        var context = await listener.GetContextAsync().WaitAsync(timeout.Token);
+        socket.Enabled = false;
+        try { await context.AcceptWebSocketAsync(null); } catch (Exception) { }
+
+        SocketState next;
+        do next = await states.Reader.ReadAsync(timeout.Token);
+        while (next == SocketState.Connecting);
+        Assert.Equal(SocketState.Idle, next);
+    }
+
+    private static HttpListener Listen(out int port)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        return port;
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        return listener;
     }
 
     private static async Task<WebSocket> Accept(HttpListener listener)

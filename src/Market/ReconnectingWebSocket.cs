@@ -83,8 +83,8 @@ internal sealed class ReconnectingWebSocket : IAsyncDisposable
             _enabled = value;
             if (!value)
             {
-                // Aborting ends the pending receive, so the loop reaches its enabled check and
-                // goes idle without a backoff wait.
+                // Aborting ends the pending connect or receive, so the loop reaches its enabled
+                // check and goes idle without a backoff wait.
                 AbortCurrent();
             }
             Signal();
@@ -174,14 +174,16 @@ internal sealed class ReconnectingWebSocket : IAsyncDisposable
             try
             {
                 SetState(SocketState.Connecting, null);
+                // Published before connecting, so Enabled and Reconnect abort an attempt in progress;
+                // SendAsync still sends only on an open socket. Cleared per attempt, so the catch
+                // below keeps a reason Reconnect gave.
+                _socket = socket;
+                LastError = null;
                 using (var connect = CancellationTokenSource.CreateLinkedTokenSource(lifetime))
                 {
                     connect.CancelAfter(ConnectTimeout);
                     await socket.ConnectAsync(_endpoint(), connect.Token).ConfigureAwait(false);
                 }
-                // Published only once open, so SendAsync and AbortCurrent never see a socket
-                // mid-connect.
-                _socket = socket;
                 connectedAt = DateTimeOffset.UtcNow;
                 LastError = null;
                 SetState(SocketState.Connected, null);
@@ -196,7 +198,7 @@ internal sealed class ReconnectingWebSocket : IAsyncDisposable
             }
             catch (Exception ex) when (!lifetime.IsCancellationRequested)
             {
-                LastError = Describe(ex);
+                LastError ??= Describe(ex);
             }
             catch (OperationCanceledException)
             {
