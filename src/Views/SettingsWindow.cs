@@ -385,8 +385,14 @@ public partial class SettingsWindow : Window
         _market.SetFinnhubKey(key);
         KeyBox.Clear();
         KeyStatus.Text = "Key saved, encrypted for your Windows account. Testing it…";
-        var (ok, message) = await FinnhubClient.TestKeyAsync(key, _closing.Token);
-        UpdateKeyStatus(message, ok);
+        try
+        {
+            var (ok, message) = await FinnhubClient.TestKeyAsync(key, _closing.Token);
+            UpdateKeyStatus(message, ok);
+        }
+        catch (OperationCanceledException)
+        {
+        }
     }
 
     private async Task TestKeyAsync()
