@@ -1,8 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace TradingOverlay.Market;
 
