@@ -68,10 +68,10 @@ public static class YahooPricingDecoder
         double? price = null;
         // If field 3 is absent the time stays 0, i.e. the Unix epoch.
         long timeMilliseconds = 0;
-        int exchange = 0;
         int quoteType = 0;
-        double? dayVolume = null, open = null, bid = null, ask = null, previousClose = null;
-        int? exchangeCode = null;
+        int marketHours = 0;
+        double? changePercent = null, dayHigh = null, dayLow = null, change = null, previousClose = null;
+        int? priceHint = null;
 
         int position = 0;
         while (position < data.Length)
@@ -96,9 +96,9 @@ public static class YahooPricingDecoder
                     {
                         // ZigZag decoding: 3 becomes -2, 4 becomes 2.
                         case 3: timeMilliseconds = ZigZag(varint); break;
-                        case 6: exchange = (int)varint; break;
-                        case 7: quoteType = (int)varint; break;
-                        case 27: exchangeCode = (int)ZigZag(varint); break;
+                        case 6: quoteType = (int)varint; break;
+                        case 7: marketHours = (int)varint; break;
+                        case 27: priceHint = (int)ZigZag(varint); break;
                     }
                     break;
                 case 1: // fixed 64-bit — skipped.
@@ -139,10 +139,10 @@ public static class YahooPricingDecoder
                     switch (fieldNumber)
                     {
                         case 2: price = numeric; break;
-                        case 8: dayVolume = numeric; break;
-                        case 10: open = numeric; break;
-                        case 11: bid = numeric; break;
-                        case 12: ask = numeric; break;
+                        case 8: changePercent = numeric; break;
+                        case 10: dayHigh = numeric; break;
+                        case 11: dayLow = numeric; break;
+                        case 12: change = numeric; break;
                         case 16: previousClose = numeric; break;
                     }
                     break;
@@ -164,14 +164,14 @@ public static class YahooPricingDecoder
             symbol,
             price is > 0 ? price : null,
             DateTimeOffset.FromUnixTimeMilliseconds(timeMilliseconds),
-            exchange,
             quoteType,
-            ask,
-            dayVolume,
-            open > 0 ? open : null,
-            bid > 0 ? bid : null,
+            marketHours,
+            change,
+            changePercent,
+            dayHigh > 0 ? dayHigh : null,
+            dayLow > 0 ? dayLow : null,
             previousClose > 0 ? previousClose : null,
-            exchangeCode);
+            priceHint);
         return true;
     }
 
