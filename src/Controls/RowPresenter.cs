@@ -20,11 +20,11 @@ public static class RowPresenter
         double? price = state.Price;
         (double? change, double? percent) = state.DayChange;
         var dayDirection = DirectionOf(change, decimals);
-        (string caption, TagKind tagKind) = TagFor(state);
+        (string? tag, TagKind tagKind) = TagFor(state);
 
-        var extLabel = (string?)null;
-        var extPriceText = (string?)null;
-        var extPercentText = (string?)null;
+        string? extLabel = null;
+        string? extPriceText = null;
+        string? extPercentText = null;
         Direction extDirection = Direction.Unknown;
         if (options.ShowExtended && ShowsExtended(state) &&
             state.ExtPrice is { } extPrice)
@@ -66,7 +66,7 @@ public static class RowPresenter
         return new RowView(
             Symbol: state.Symbol,
             Caption: info?.Name ?? (state.Error != null ? "Unknown symbol" : "Loading…"),
-            Tag: caption,
+            Tag: tag,
             TagKind: tagKind,
             PriceText: price is double p ? FormatPrice(p, decimals) : "--",
             Unit: UnitFor(info),
@@ -138,7 +138,7 @@ public static class RowPresenter
         return info.QuoteType is "INDEX" or "CURRENCY" ? null : info.Currency.ToUpperInvariant();
     }
 
-    private static (string? caption, TagKind kind) TagFor(TickerState state)
+    private static (string? tag, TagKind kind) TagFor(TickerState state)
         => state.Status switch {
             RowStatus.Loading => ("LOADING", TagKind.Muted),
             RowStatus.Error => ("NO DATA", TagKind.Error),
