@@ -52,7 +52,7 @@ public partial class OverlayWindow
         Opacity = _config.Opacity;
         ApplyScrim();
         Root.BorderBrush = Theme.Hairline;
-        Root.CornerRadius = new CornerRadius(13);
+        Root.CornerRadius = new CornerRadius(Theme.PanelCorner);
         EditHint.Foreground = Theme.EditEdge;
 
         _saveDebounce = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };
@@ -226,13 +226,13 @@ public partial class OverlayWindow
 
         foreach (var state in _market.Board.Tickers)
         {
-            // The first row gets no top gap; each later one gets 9 units times scale.
+            // The first row gets no top gap; each later one gets the row gap times scale.
             var row = new TickerRow
             {
                 Scale = scale,
                 DetailLine = options.HasDetailLine,
                 SparkColumn = options.ShowSparkline,
-                Margin = new Thickness(0, _rows.Count == 0 ? 0 : 9 * scale, 0, 0),
+                Margin = new Thickness(0, _rows.Count == 0 ? 0 : Theme.RowGap * scale, 0, 0),
                 View = RowPresenter.Build(state, options, now)
             };
             _rows[state.Symbol] = row;
@@ -398,7 +398,7 @@ public partial class OverlayWindow
         _idleBackground = Theme.Frozen(Theme.WithAlpha(Theme.Panel, alpha));
         // While unlocked the panel is at least 238 alpha, so it stays readable over any
         // background; a higher idle alpha is kept.
-        _editBackground = Theme.Frozen(Theme.WithAlpha(Theme.Panel, (byte)Math.Max(alpha, (byte)238)));
+        _editBackground = Theme.Frozen(Theme.WithAlpha(Theme.Panel, Math.Max(alpha, (byte)238)));
         Root.Background = _editMode ? _editBackground : _idleBackground;
     }
 
