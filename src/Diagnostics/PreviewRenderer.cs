@@ -118,8 +118,8 @@ internal static class PreviewRenderer
         // so this row shows change only.
         Render(Path.Combine(folder, "preview-minimal.png"), board, now, new RowOptions(true, false, false, false), scale, false);
 
-        var (board2, now2) = SampleBoard(Scenario.AfterHours);
-        Render(Path.Combine(folder, "preview-afterhours.png"), board2, now2, regular, scale, false);
+        var (afterHoursBoard, afterHoursNow) = SampleBoard(Scenario.AfterHours);
+        Render(Path.Combine(folder, "preview-afterhours.png"), afterHoursBoard, afterHoursNow, regular, scale, false);
     }
 
     private static (QuoteBoard Board, DateTimeOffset Now) SampleBoard(Scenario scenario)
@@ -127,8 +127,8 @@ internal static class PreviewRenderer
         // The fixed day and fixed -4 h offset make every render reproducible. 14:30 falls inside
         // the 9:30–16:00 regular session; 17:40 falls inside the US post window but after
         // Toronto's, which ends at 17:00.
-        var est = TimeSpan.FromHours(-4);
-        var nyMidnight = new DateTimeOffset(2026, 9, 22, 0, 0, 0, est);
+        var edt = TimeSpan.FromHours(-4);
+        var nyMidnight = new DateTimeOffset(2026, 9, 22, 0, 0, 0, edt);
         var now = scenario == Scenario.Regular
             ? nyMidnight.AddHours(14.5) // 14:30 EDT
             : nyMidnight.AddHours(17).AddMinutes(40); // 17:40 EDT
@@ -144,7 +144,7 @@ internal static class PreviewRenderer
         var always = new TradingPeriods(PreStart: null, PreEnd: null, RegularStart: nyMidnight, RegularEnd: nyMidnight.AddDays(1), PostStart: null, PostEnd: null);
         var utcMidnight = new DateTimeOffset(2026, 9, 22, 0, 0, 0, TimeSpan.Zero);
         // The crypto day runs midnight to midnight UTC, not on New York time.
-        var weekend = new TradingPeriods(PreStart: null, PreEnd: null, RegularStart: utcMidnight, RegularEnd: utcMidnight.AddDays(1), PostStart: null, PostEnd: null);
+        var cryptoDay = new TradingPeriods(PreStart: null, PreEnd: null, RegularStart: utcMidnight, RegularEnd: utcMidnight.AddDays(1), PostStart: null, PostEnd: null);
 
         var samples = new List<Sample>
         {
@@ -154,7 +154,7 @@ internal static class PreviewRenderer
             new("^GSPC", "S&P 500", "INDEX", "SNP", "SNP", "USD", 2, 0, false, periods, 7764.70, 0.0031, 14),
             new("ES=F", "E-Mini S&P 500 Dec 26", "FUTURE", "CME", "CME", "USD", 2, 10, false, always, 7831.75, 0.0022, 15),
             new("USDCAD=X", "USD/CAD", "CURRENCY", "CCY", "CCY", "CAD", 4, 0, false, always, 1.4079, -0.0019, 16),
-            new("BTC-USD", "Bitcoin USD", "CRYPTOCURRENCY", "CCC", "CCC", "USD", 2, 0, false, weekend, 86195.28, -0.0094, 17)
+            new("BTC-USD", "Bitcoin USD", "CRYPTOCURRENCY", "CCC", "CCC", "USD", 2, 0, false, cryptoDay, 86195.28, -0.0094, 17)
         };
 
         if (scenario == Scenario.Regular)
@@ -191,7 +191,7 @@ internal static class PreviewRenderer
             var last = regularWalk[^1];
             // The walk's final bar becomes the extended price only for PrePost symbols whose walk
             // ran past the regular close.
-            SparkPoint? pre = sample.PrePost && walk[^1].Time >= regularEnd ? walk[^1] : null;
+            SparkPoint? post = sample.PrePost && walk[^1].Time >= regularEnd ? walk[^1] : null;
             var info = new InstrumentInfo(sample.Symbol, sample.Name, sample.QuoteType, sample.Exchange, sample.ExchangeName, sample.Currency, sample.PriceHint, sample.Delay, sample.PrePost);
             double change = last.Price - sample.PreviousClose;
             var snapshot = new QuoteSnapshot(
@@ -206,8 +206,8 @@ internal static class PreviewRenderer
                 regularWalk.Min(p => p.Price),
                 null,
                 null,
-                pre?.Price,
-                pre?.Time);
+                post?.Price,
+                post?.Time);
             // The chart is stamped 40 s ago and the snapshot 20 s ago, so the snapshot is the
             // newer of the two.
             board.ApplyChart(sample.Symbol, new ChartData(snapshot, walk, sample.Periods), now - TimeSpan.FromSeconds(40));
@@ -400,7 +400,7 @@ internal static class PreviewRenderer
                 Scale = scale,
                 DetailLine = options.HasDetailLine,
                 SparkColumn = options.ShowSparkline,
-                Margin = new Thickness(0, rows.Children.Count == 0 ? 0 : 9 * scale, 0, 0),
+                Margin = new Thickness(0, rows.Children.Count == 0 ? 0 : Design.Theme.RowGap * scale, 0, 0),
                 View = RowPresenter.Build(state, options, now)
             });
         }
@@ -424,7 +424,7 @@ internal static class PreviewRenderer
             Background = Design.Theme.Frozen(Design.Theme.WithAlpha(Design.Theme.Panel, (byte)(unlocked ? 238 : 239))),
             BorderBrush = unlocked ? Design.Theme.EditEdge : Design.Theme.Hairline,
             BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(13),
+            CornerRadius = new CornerRadius(Design.Theme.PanelCorner),
             Padding = new Thickness(14, 12, 16, 12),
             Child = body
         };
