@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using TradingOverlay.Diagnostics;
 
 namespace TradingOverlay.Market;
 
@@ -90,7 +91,7 @@ public sealed class MarketDataService : IDisposable
         _yahoo.PricingReceived += (pricing, at) => _inbox.Enqueue(() => Board.ApplyYahooTick(pricing, at));
         _yahoo.StateChanged += (state, error) => _inbox.Enqueue(() =>
         {
-            TradingOverlay.Diagnostics.AppLog.Write($"Yahoo stream {state}" + (error is not null ? ": " + error : null));
+            AppLog.Write($"Yahoo stream {state}" + (error is not null ? ": " + error : null));
             Board.Feeds.YahooStream = state;
             if (state == SocketState.Connected)
             {
@@ -103,7 +104,7 @@ public sealed class MarketDataService : IDisposable
         _coinbase.TickReceived += (tick, at) => _inbox.Enqueue(() => Board.ApplyCoinbaseTick(tick.ProductId, tick, at));
         _coinbase.StateChanged += (state, error) => _inbox.Enqueue(() =>
         {
-            TradingOverlay.Diagnostics.AppLog.Write($"Coinbase stream {state}" + (error is not null ? ": " + error : null));
+            AppLog.Write($"Coinbase stream {state}" + (error is not null ? ": " + error : null));
             Board.Feeds.CoinbaseStream = state;
             if (state == SocketState.Connected)
             {
@@ -115,7 +116,7 @@ public sealed class MarketDataService : IDisposable
         });
         _coinbase.StreamError += message => _inbox.Enqueue(() =>
         {
-            if (_coinbaseErrors.Add(message)) TradingOverlay.Diagnostics.AppLog.Write("Coinbase: " + message);
+            if (_coinbaseErrors.Add(message)) AppLog.Write("Coinbase: " + message);
         });
 
         SystemEvents.PowerModeChanged += OnPowerModeChanged;
@@ -176,7 +177,7 @@ public sealed class MarketDataService : IDisposable
             client.StateChanged += (state, error) => _inbox.Enqueue(() =>
             {
                 if (_finnhub != client) return;
-                TradingOverlay.Diagnostics.AppLog.Write($"Finnhub stream {state}" + (error is not null ? ": " + error : null));
+                AppLog.Write($"Finnhub stream {state}" + (error is not null ? ": " + error : null));
                 Board.Feeds.FinnhubStream = state;
                 if (state == SocketState.Connected) Board.Feeds.FinnhubError = null;
                 else if (error is not null) Board.Feeds.FinnhubError = error;
@@ -268,30 +269,30 @@ public sealed class MarketDataService : IDisposable
     /// <summary>Feed health lines for the status flyout.</summary>
     public IReadOnlyList<string> DescribeFeeds()
     {
-        var f = Board.Feeds;
+        var feeds = Board.Feeds;
         var rows = new List<string>(4);
-        rows.Add(f.YahooStream switch
+        rows.Add(feeds.YahooStream switch
         {
             SocketState.Connected =>
                 Board.YahooStreamAlive ? "Yahoo live stream: connected" : "Yahoo live stream: connected, but silent",
             SocketState.Idle => "Yahoo live stream: idle (no tickers)",
-            _ => "Yahoo live stream: reconnecting" + Fs(f.YahooStreamError),
+            _ => "Yahoo live stream: reconnecting" + ErrorSuffix(feeds.YahooStreamError),
         });
         // Shows failing only while the latest failure is newer than the latest success. One
         // success after failures shows OK again.
-        rows.Add(f.RestLastFailureAt is { } failed && (f.RestLastSuccessAt is null || failed > f.RestLastSuccessAt)
-            ? "Yahoo snapshots: failing" + Fs(f.RestError)
-            : "Yahoo snapshots: " + (f.RestLastSuccessAt is { } at ? "OK at " + TimeText.Clock(at) : "waiting"));
-        rows.Add(f.CoinbaseStream switch
+        rows.Add(feeds.RestLastFailureAt is { } failed && (feeds.RestLastSuccessAt is null || failed > feeds.RestLastSuccessAt)
+            ? "Yahoo snapshots: failing" + ErrorSuffix(feeds.RestError)
+            : "Yahoo snapshots: " + (feeds.RestLastSuccessAt is { } at ? "OK at " + TimeText.Clock(at) : "waiting"));
+        rows.Add(feeds.CoinbaseStream switch
         {
             SocketState.Connected => "Coinbase crypto stream: connected",
             SocketState.Idle => "Coinbase crypto stream: idle (no crypto tickers)",
-            _ => "Coinbase crypto stream: reconnecting" + Fs(f.CoinbaseError),
+            _ => "Coinbase crypto stream: reconnecting" + ErrorSuffix(feeds.CoinbaseError),
         });
-        rows.Add(!f.FinnhubEnabled ? "Finnhub backup: off (add a key in Settings)"
-            : f.FinnhubStream == SocketState.Connected ? "Finnhub backup: connected"
-            : "Finnhub backup: " + (f.FinnhubStream == SocketState.Idle ? "idle (no US tickers)" : "reconnecting")
-              + Fs(f.FinnhubError));
+        rows.Add(!feeds.FinnhubEnabled ? "Finnhub backup: off (add a key in Settings)"
+            : feeds.FinnhubStream == SocketState.Connected ? "Finnhub backup: connected"
+            : "Finnhub backup: " + (feeds.FinnhubStream == SocketState.Idle ? "idle (no US tickers)" : "reconnecting")
+              + ErrorSuffix(feeds.FinnhubError));
         return rows;
     }
 
@@ -402,7 +403,7 @@ public sealed class MarketDataService : IDisposable
                 _inbox.Enqueue(() =>
                 {
                     _restPausedUntil = _clock() + TimeSpan.FromMinutes(2);
-                    TradingOverlay.Diagnostics.AppLog.Write("Yahoo is rate limiting quote polls; pausing them for 2 minutes.");
+                    AppLog.Write("Yahoo is rate limiting quote polls; pausing them for 2 minutes.");
                 });
             }
             catch (Exception) { }
@@ -481,7 +482,7 @@ public sealed class MarketDataService : IDisposable
                 {
                     foreach (var snapshot in snapshots) Board.ApplySnapshot(snapshot, at);
                     if (_quoteFailures > 0)
-                        TradingOverlay.Diagnostics.AppLog.Write($"Yahoo snapshots recovered after {_quoteFailures} failures.");
+                        AppLog.Write($"Yahoo snapshots recovered after {_quoteFailures} failures.");
                     Board.Feeds.RestLastSuccessAt = at;
                     Board.Feeds.RestError = null;
                     _quoteFailures = 0;
@@ -496,7 +497,7 @@ public sealed class MarketDataService : IDisposable
                 {
                     _quoteFailures++;
                     if (_quoteFailures == 1)
-                        TradingOverlay.Diagnostics.AppLog.Write("Yahoo snapshots failing: " + ex.Message);
+                        AppLog.Write("Yahoo snapshots failing: " + ex.Message);
                     Board.Feeds.RestLastFailureAt = failedAt;
                     Board.Feeds.RestError = ex.Message;
                     // Only a 429 pauses REST traffic. Other failures retry on the normal snapshot
@@ -660,9 +661,9 @@ public sealed class MarketDataService : IDisposable
         _finnhubQuoteDue = _clock();
     }
 
-    private void OnPowerModeChanged(object? sender, Microsoft.Win32.PowerModeChangedEventArgs e)
+    private void OnPowerModeChanged(object? sender, PowerModeChangedEventArgs e)
     {
-        if (e.Mode == Microsoft.Win32.PowerModes.Resume)
+        if (e.Mode == PowerModes.Resume)
             _inbox.Enqueue(RefreshNow);
     }
 
@@ -674,7 +675,7 @@ public sealed class MarketDataService : IDisposable
     private static TimeSpan Backoff(int failures) =>
         TimeSpan.FromSeconds(Math.Min(300, 15 * Math.Pow(2, Math.Min(failures, 5) - 1)));
 
-    private static string Fs(string? error) => string.IsNullOrWhiteSpace(error) ? string.Empty : " (" + error + ")";
+    private static string ErrorSuffix(string? error) => string.IsNullOrWhiteSpace(error) ? string.Empty : " (" + error + ")";
 
     public void Dispose()
     {
