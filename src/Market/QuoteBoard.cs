@@ -78,9 +78,9 @@ public sealed class QuoteBoard {
             if (state.Error != null || state.Info == null || !IsTrading(state)) continue;
             if (state.ActiveSource == QuoteSource.Coinbase) continue;
             // A Finnhub tick counts as recent only while Finnhub is the active source.
-            DateTimeOffset? lastYahoo = TickerState.Latest(state.YahooTickAt,
+            DateTimeOffset? lastTick = TickerState.Latest(state.YahooTickAt,
                 state.ActiveSource == QuoteSource.Finnhub ? state.FinnhubTickAt : null);
-            if (lastYahoo is DateTimeOffset stamp && now - stamp < quietFor) continue;
+            if (lastTick is DateTimeOffset stamp && now - stamp < quietFor) continue;
             result.Add(state.Symbol);
         }
         return result;
