@@ -82,7 +82,7 @@ internal sealed class MouseChord : IDisposable
     private static bool Over(nint window, nint data)
     {
         var point = Marshal.PtrToStructure<NativeMethods.POINT>(data);
-        return NativeMethods.GetWindowRect(window, out var rect)
+        return NativeMethods.TryGetWindowRect(window, out var rect)
                && point.X >= rect.Left && point.X < rect.Right && point.Y >= rect.Top && point.Y < rect.Bottom;
     }
 
